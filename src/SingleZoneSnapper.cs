@@ -185,12 +185,12 @@ namespace SnapZones
 				}
 				else
 				{
-					gisSegmentsByName[newSegment.SegNum] = newSegment;
 					if( newSegment.SegNum.StartsWith( "LALP" ) )
 					{
 						newSegment.SegNum = newSegment.SegNum.Replace( "LALP", "LAPL" );
 						AddOutputLine( true, false, false, "renamed LALP segment to LAPL: " + newSegment.SegNum );
 					}
+					gisSegmentsByName[newSegment.SegNum] = newSegment;
 
 					// Points, FullBounds and SubBounds are filled in place. SubBounds gets one
 					// rectangle per sub-line, in the same order as Points, and SplitPoints later
