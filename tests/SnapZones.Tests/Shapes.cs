@@ -4,6 +4,9 @@ using System.IO;
 
 using OSGeo.OGR;
 
+// the windows of the tests share one display, so the tests run one at a time
+[assembly: Xunit.CollectionBehavior( DisableTestParallelization = true )]
+
 namespace SnapZones.Tests
 {
 	// Writes the input shapefiles through GDAL, runs SnapForm on them, and reads the outputs back.
@@ -72,15 +75,15 @@ namespace SnapZones.Tests
 			return form;
 		}
 
-		// the text of the one output file whose name ends with the suffix
-		public static string Output( string directory, string suffix )
+		// the text of the one output file that the pattern matches, with its line ends as "\n"
+		public static string Output( string directory, string pattern )
 		{
-			string[] files = Directory.GetFiles( directory, "*" + suffix );
+			string[] files = Directory.GetFiles( directory, pattern );
 			if( files.Length != 1 )
 			{
-				throw new Exception( files.Length + " files end with " + suffix );
+				throw new Exception( files.Length + " files match " + pattern );
 			}
-			return File.ReadAllText( files[0] );
+			return File.ReadAllText( files[0] ).Replace( "\r\n", "\n" );
 		}
 
 		// the features of a shapefile as field name to value, read back through GDAL
