@@ -150,12 +150,12 @@ namespace SnapZones.Tests
 		[Fact]
 		public void AZoneAcrossTheMouthOfAClosedSegmentIsWalkedTheShortWayRound()
 		{
-			// both segments are 0.004 degrees of latitude across and 0.02 degrees of longitude deep;
-			// LAJF-0001 closes on itself, LAJF-0002 stays open
+			// both segments are 0.004 degrees of latitude across the mouth and 0.02 degrees of longitude
+			// deep; LAJF-0001 closes on itself, LAJF-0002 runs on past the mouth and stays open
 			string directory = Run( new string[][] {
 				Shapes.Zone( "LAJF-0001-Z1", "2010-10-01", "LAJF-0001", "Heavy", "10A", "-89 29.998,-89 30.002" ),
 				Shapes.Zone( "LAJF-0002-Z1", "2010-10-01", "LAJF-0002", "Heavy", "10A", "-88 29.998,-88 30.002" ) },
-				new string[][] { Shapes.Segment( "LAJF-0001", "", "-89 30,-89 30.002,-88.98 30.002,-88.98 29.998,-89 29.998,-89 30" ), Shapes.Segment( "LAJF-0002", "", "-88 30.002,-87.98 30.002,-87.98 29.998,-88 29.998" ) } );
+				new string[][] { Shapes.Segment( "LAJF-0001", "", "-89 30,-89 30.002,-88.98 30.002,-88.98 29.998,-89 29.998,-89 30" ), Shapes.Segment( "LAJF-0002", "", "-88 30.004,-88 30.002,-87.98 30.002,-87.98 29.998,-88 29.998,-88 29.996" ) } );
 
 			Assert.Contains( "assuming an island mouth crossing in LAJF-0001-Z1", Shapes.Output( directory, "*_log.txt" ) );
 			string report = Report( directory, "A" );
