@@ -86,9 +86,9 @@ namespace OSGeo.OGR
 			Native.OGRRegisterAll();
 		}
 
-		public static DataSource Open( string utf8_path, int update )
+		public static DataSource Open( string path, int update )
 		{
-			IntPtr handle = Native.OGROpen( utf8_path, update, IntPtr.Zero );
+			IntPtr handle = Native.OGROpen( path, update, IntPtr.Zero );
 			return handle == IntPtr.Zero ? null : new DataSource( handle );
 		}
 
@@ -108,9 +108,9 @@ namespace OSGeo.OGR
 			this.handle = handle;
 		}
 
-		public DataSource CreateDataSource( string utf8_path, string[] options )
+		public DataSource CreateDataSource( string path, string[] options )
 		{
-			IntPtr ds = Native.OGR_Dr_CreateDataSource( handle, utf8_path, Native.ToList( options ) );
+			IntPtr ds = Native.OGR_Dr_CreateDataSource( handle, path, Native.ToList( options ) );
 			return ds == IntPtr.Zero ? null : new DataSource( ds );
 		}
 	}
@@ -130,9 +130,9 @@ namespace OSGeo.OGR
 			return layer == IntPtr.Zero ? null : new Layer( layer );
 		}
 
-		public Layer CreateLayer( string name, SpatialReference srs, wkbGeometryType geom_type, string[] options )
+		public Layer CreateLayer( string name, SpatialReference srs, wkbGeometryType geometryType, string[] options )
 		{
-			IntPtr layer = Native.OGR_DS_CreateLayer( handle, name, srs == null ? IntPtr.Zero : srs.Handle, (int)geom_type, Native.ToList( options ) );
+			IntPtr layer = Native.OGR_DS_CreateLayer( handle, name, srs == null ? IntPtr.Zero : srs.Handle, (int)geometryType, Native.ToList( options ) );
 			return layer == IntPtr.Zero ? null : new Layer( layer );
 		}
 
@@ -178,9 +178,9 @@ namespace OSGeo.OGR
 			return feature == IntPtr.Zero ? null : new Feature( feature );
 		}
 
-		public int CreateField( FieldDefn field_def, int approx_ok )
+		public int CreateField( FieldDefn fieldDefn, int approxOK )
 		{
-			return Native.OGR_L_CreateField( handle, field_def.Handle, approx_ok );
+			return Native.OGR_L_CreateField( handle, fieldDefn.Handle, approxOK );
 		}
 
 		public int CreateFeature( Feature feature )
@@ -203,9 +203,9 @@ namespace OSGeo.OGR
 			return Marshal.PtrToStringAnsi( Native.OGR_FD_GetName( Handle ) );
 		}
 
-		public FieldDefn GetFieldDefn( int i )
+		public FieldDefn GetFieldDefn( int index )
 		{
-			return new FieldDefn( Native.OGR_FD_GetFieldDefn( Handle, i ) );
+			return new FieldDefn( Native.OGR_FD_GetFieldDefn( Handle, index ) );
 		}
 	}
 
@@ -218,9 +218,9 @@ namespace OSGeo.OGR
 			Handle = handle;
 		}
 
-		public FieldDefn( string name, FieldType field_type )
+		public FieldDefn( string name, FieldType fieldType )
 		{
-			Handle = Native.OGR_Fld_Create( name, (int)field_type );
+			Handle = Native.OGR_Fld_Create( name, (int)fieldType );
 		}
 
 		public string GetNameRef()
@@ -253,9 +253,9 @@ namespace OSGeo.OGR
 			Handle = handle;
 		}
 
-		public Feature( FeatureDefn feature_def )
+		public Feature( FeatureDefn featureDefn )
 		{
-			Handle = Native.OGR_F_Create( feature_def.Handle );
+			Handle = Native.OGR_F_Create( featureDefn.Handle );
 		}
 
 		public int GetFieldCount()
@@ -263,29 +263,29 @@ namespace OSGeo.OGR
 			return Native.OGR_F_GetFieldCount( Handle );
 		}
 
-		public bool IsFieldSet( int id )
+		public bool IsFieldSet( int index )
 		{
-			return Native.OGR_F_IsFieldSet( Handle, id ) != 0;
+			return Native.OGR_F_IsFieldSet( Handle, index ) != 0;
 		}
 
-		public string GetFieldAsString( int id )
+		public string GetFieldAsString( int index )
 		{
-			return Marshal.PtrToStringAnsi( Native.OGR_F_GetFieldAsString( Handle, id ) );
+			return Marshal.PtrToStringAnsi( Native.OGR_F_GetFieldAsString( Handle, index ) );
 		}
 
-		public void SetField( string field_name, string value )
+		public void SetField( string fieldName, string value )
 		{
-			Native.OGR_F_SetFieldString( Handle, Native.OGR_F_GetFieldIndex( Handle, field_name ), value );
+			Native.OGR_F_SetFieldString( Handle, Native.OGR_F_GetFieldIndex( Handle, fieldName ), value );
 		}
 
-		public void SetField( string field_name, int value )
+		public void SetField( string fieldName, int value )
 		{
-			Native.OGR_F_SetFieldInteger( Handle, Native.OGR_F_GetFieldIndex( Handle, field_name ), value );
+			Native.OGR_F_SetFieldInteger( Handle, Native.OGR_F_GetFieldIndex( Handle, fieldName ), value );
 		}
 
-		public void SetField( string field_name, double value )
+		public void SetField( string fieldName, double value )
 		{
-			Native.OGR_F_SetFieldDouble( Handle, Native.OGR_F_GetFieldIndex( Handle, field_name ), value );
+			Native.OGR_F_SetFieldDouble( Handle, Native.OGR_F_GetFieldIndex( Handle, fieldName ), value );
 		}
 
 		public Geometry GetGeometryRef()
@@ -295,9 +295,9 @@ namespace OSGeo.OGR
 		}
 
 		// GDAL copies the geometry into the feature
-		public int SetGeometry( Geometry geom )
+		public int SetGeometry( Geometry geometry )
 		{
-			return Native.OGR_F_SetGeometry( Handle, geom.Handle );
+			return Native.OGR_F_SetGeometry( Handle, geometry.Handle );
 		}
 	}
 
@@ -325,14 +325,14 @@ namespace OSGeo.OGR
 			return Native.OGR_G_GetPointCount( Handle );
 		}
 
-		public double GetX( int point )
+		public double GetX( int index )
 		{
-			return Native.OGR_G_GetX( Handle, point );
+			return Native.OGR_G_GetX( Handle, index );
 		}
 
-		public double GetY( int point )
+		public double GetY( int index )
 		{
-			return Native.OGR_G_GetY( Handle, point );
+			return Native.OGR_G_GetY( Handle, index );
 		}
 
 		public int GetGeometryCount()
@@ -340,9 +340,9 @@ namespace OSGeo.OGR
 			return Native.OGR_G_GetGeometryCount( Handle );
 		}
 
-		public Geometry GetGeometryRef( int geom )
+		public Geometry GetGeometryRef( int index )
 		{
-			IntPtr geometry = Native.OGR_G_GetGeometryRef( Handle, geom );
+			IntPtr geometry = Native.OGR_G_GetGeometryRef( Handle, index );
 			return geometry == IntPtr.Zero ? null : new Geometry( geometry );
 		}
 
