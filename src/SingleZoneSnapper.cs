@@ -205,7 +205,9 @@ namespace SnapZones
 						gisSegmentsZeroLength.Add( newSegment );
 					}
 				}
+				feature.Dispose();
 			}
+			ds.Dispose();
 		}
 
 		private void ReadGISZones( string filePath )
@@ -332,7 +334,9 @@ namespace SnapZones
 						nonSafeOilCatsDict[newZone.OilCatCode] = null;
 					}
 				}
+				feature.Dispose();
 			}
+			ds.Dispose();
 
 			AddOutputLine( true, false, false, "-------------" );
 			AddOutputLine( true, false, false, String.Format( "{0} zones were read", gisZones.Count ) );
@@ -1226,6 +1230,12 @@ namespace SnapZones
 											break;
 									}
 
+									// a zone with no ESI type of its own counts the segment's
+									string safeEsiType = safeZone.ESIType;
+									if( safeEsiType == "" )
+									{
+										safeEsiType = gisSegmentsByName[safeZone.SegNum].ESIType;
+									}
 									if( whichPot.ContainsKey( tempKeyEnd ) )
 									{
 										MagicPotValue potValue = whichPot[tempKeyEnd];
@@ -1236,11 +1246,6 @@ namespace SnapZones
 										else
 										{
 											potValue.OilCatDict[safeZone.OilCatCode] = 1;
-										}
-										string safeEsiType = safeZone.ESIType;
-										if( safeEsiType == "" )
-										{
-											safeEsiType = gisSegmentsByName[safeZone.SegNum].ESIType;
 										}
 										if( potValue.EsiTypeDict.ContainsKey( safeEsiType ) )
 										{
@@ -1309,7 +1314,7 @@ namespace SnapZones
 										MagicPotValue potValue = new MagicPotValue();
 										potValue.OilCatDict[safeZone.OilCatCode] = 1;
 										potValue.DistInMeters = pieceLength;
-										potValue.EsiTypeDict[safeZone.ESIType] = 1;
+										potValue.EsiTypeDict[safeEsiType] = 1;
 
 										potValue.MostRecentOilingCat = safeZone.OilCatCode;
 										DateTime surveyDate = DateTime.MinValue;

@@ -48,6 +48,7 @@ namespace OSGeo.OGR
 		[DllImport( Lib )] public static extern void OGR_Fld_SetWidth( IntPtr field, int width );
 		[DllImport( Lib )] public static extern void OGR_Fld_SetPrecision( IntPtr field, int precision );
 		[DllImport( Lib )] public static extern IntPtr OGR_F_Create( IntPtr defn );
+		[DllImport( Lib )] public static extern void OGR_F_Destroy( IntPtr feature );
 		[DllImport( Lib )] public static extern int OGR_F_GetFieldCount( IntPtr feature );
 		[DllImport( Lib )] public static extern int OGR_F_IsFieldSet( IntPtr feature, int index );
 		[DllImport( Lib )] public static extern IntPtr OGR_F_GetFieldAsString( IntPtr feature, int index );
@@ -244,7 +245,7 @@ namespace OSGeo.OGR
 		}
 	}
 
-	public class Feature
+	public class Feature : IDisposable
 	{
 		internal IntPtr Handle;
 
@@ -298,6 +299,15 @@ namespace OSGeo.OGR
 		public int SetGeometry( Geometry geometry )
 		{
 			return Native.OGR_F_SetGeometry( Handle, geometry.Handle );
+		}
+
+		public void Dispose()
+		{
+			if( Handle != IntPtr.Zero )
+			{
+				Native.OGR_F_Destroy( Handle );
+				Handle = IntPtr.Zero;
+			}
 		}
 	}
 

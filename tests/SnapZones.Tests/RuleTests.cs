@@ -91,15 +91,18 @@ namespace SnapZones.Tests
 				Shapes.Zone( "LAJF-0001-Z2", "2010-10-01", "LAJF-0001", "Heavy", "10A", zoneLine ),
 				Shapes.Zone( "LAJF-0001-Z3", "2010-10-01", "LAJF-0001", "Light", "10A", zoneLine ),
 				Shapes.Zone( "LASB-0001-Z1", "2010-10-01", "LASB-0001", "Moderate", "3A", zoneLine ),
-				Shapes.Zone( "LASM-0001-Z1", "2010-10-01", "LASM-0001", "Moderate", "1A", zoneLine ) },
-				new string[][] { Shapes.Segment( "LAJF-0001", "", segmentLine ), Shapes.Segment( "LASB-0001", "", segmentLine ), Shapes.Segment( "LASM-0001", "", segmentLine ) } );
+				Shapes.Zone( "LASM-0001-Z1", "2010-10-01", "LASM-0001", "Moderate", "1A", zoneLine ),
+				Shapes.Zone( "LATB-0001-Z1", "2010-10-01", "LATB-0001", "Light", "", zoneLine ) },
+				new string[][] { Shapes.Segment( "LAJF-0001", "", segmentLine ), Shapes.Segment( "LASB-0001", "", segmentLine ), Shapes.Segment( "LASM-0001", "", segmentLine ), Shapes.Segment( "LATB-0001", "", segmentLine ) } );
 
 			string report = Report( directory, "A" );
 			Assert.Contains( "rounded\nLAJF-0001\t" + zoneMeters.ToString( "0.000" ) + "\t", report );
-			Assert.Contains( "snappedZones miles using MAX OILING: " + Shapes.Miles( 3 * zoneMeters ), report );
+			Assert.Contains( "snappedZones miles using MAX OILING: " + Shapes.Miles( 4 * zoneMeters ), report );
 			Assert.Contains( "LA\tMarsh\tHeavy\t" + Shapes.Miles( zoneMeters ), report );
 			Assert.Contains( "LA\tBeach\tModerate\t" + Shapes.Miles( zoneMeters ), report );
 			Assert.Contains( "LA\tOther\tModerate\t" + Shapes.Miles( zoneMeters ), report );
+			// a zone with no ESI type takes its segment's Shoreline, 10A
+			Assert.Contains( "LA\tMarsh\tLight\t" + Shapes.Miles( zoneMeters ), report );
 		}
 
 		[Fact]
