@@ -1008,26 +1008,22 @@ namespace SnapZones
 			int icpIndex = 0;
 			// if no segments are in the first set of counties but some are in the second, report on the second set
 			int numLACountySegments = 0;
-			foreach( string alpPrefix in snapCounties[0] )
+			foreach( string countyPrefix in snapCounties[0] )
 			{
-				string countyPrefix = alpPrefix;
 				foreach( SnapSegment segment in gisSegments )
 				{
-					SnapSegment safeSegment = segment;
-					if( safeSegment.SegNum.StartsWith( countyPrefix ) )
+					if( segment.SegNum.StartsWith( countyPrefix ) )
 					{
 						numLACountySegments++;
 					}
 				}
 			}
 			int numStateCountySegments = 0;
-			foreach( string alpPrefix in snapCounties[1] )
+			foreach( string countyPrefix in snapCounties[1] )
 			{
-				string countyPrefix = alpPrefix;
 				foreach( SnapSegment segment in gisSegments )
 				{
-					SnapSegment safeSegment = segment;
-					if( safeSegment.SegNum.StartsWith( countyPrefix ) )
+					if( segment.SegNum.StartsWith( countyPrefix ) )
 					{
 						numStateCountySegments++;
 					}
@@ -1059,14 +1055,13 @@ namespace SnapZones
 			// or the lengths are off.
 			foreach( SnapZone zone in gisZonesOiled )
 			{
-				SnapZone safeZone = zone;
-				string key = safeZone.SegNum;
+				string key = zone.SegNum;
 				// A zone whose SegNum is not a loaded segment name is set aside. Its attribute
 				// length is summed into the zonesWithoutSegments figure and it adds nothing to any
 				// pot.
 				if( !gisSegmentsByName.ContainsKey( key ) )
 				{
-					zonesWithoutSegments.Add( safeZone );
+					zonesWithoutSegments.Add( zone );
 					continue;
 				}
 
@@ -1102,7 +1097,7 @@ namespace SnapZones
 
 						if( subGeometryIndex2 == -1 )
 						{
-							AddOutputLine( true, false, false, "did not find subGeometryIndex2 for " + safeZone.ZoneId );
+							AddOutputLine( true, false, false, "did not find subGeometryIndex2 for " + zone.ZoneId );
 							continue;
 						}
 
@@ -1114,7 +1109,7 @@ namespace SnapZones
 						// covers no segment length and is skipped.
 						if( pointIndex1 == pointIndex2 )
 						{
-							AddOutputLine( true, false, false, "pointIndex1 == pointIndex2 for " + safeZone.ZoneId );
+							AddOutputLine( true, false, false, "pointIndex1 == pointIndex2 for " + zone.ZoneId );
 							continue;
 						}
 
@@ -1144,7 +1139,7 @@ namespace SnapZones
 								continue;
 							}
 
-							AddOutputLine( true, false, false, "assuming an island mouth crossing in " + safeZone.ZoneId );
+							AddOutputLine( true, false, false, "assuming an island mouth crossing in " + zone.ZoneId );
 							// we got an island crossing, so reverse the b and e indexes and try again
 							int buf = b;
 							b = e;
@@ -1182,7 +1177,7 @@ namespace SnapZones
 							// neither arc matches and the piece adds nothing to any pot.
 							if( sum > MyDistBetweenPointsInMeters( point1, point2 ) * 1.5 )
 							{
-								AddOutputLine( true, false, false, "even after reversing start/end indexes, we still get a line-segment blow-up in " + safeZone.ZoneId );
+								AddOutputLine( true, false, false, "even after reversing start/end indexes, we still get a line-segment blow-up in " + zone.ZoneId );
 								continue;
 							}
 						}
@@ -1231,21 +1226,21 @@ namespace SnapZones
 									}
 
 									// a zone with no ESI type of its own counts the segment's
-									string safeEsiType = safeZone.ESIType;
+									string safeEsiType = zone.ESIType;
 									if( safeEsiType == "" )
 									{
-										safeEsiType = gisSegmentsByName[safeZone.SegNum].ESIType;
+										safeEsiType = gisSegmentsByName[zone.SegNum].ESIType;
 									}
 									if( whichPot.ContainsKey( tempKeyEnd ) )
 									{
 										MagicPotValue potValue = whichPot[tempKeyEnd];
-										if( potValue.OilCatDict.ContainsKey( safeZone.OilCatCode ) )
+										if( potValue.OilCatDict.ContainsKey( zone.OilCatCode ) )
 										{
-											potValue.OilCatDict[safeZone.OilCatCode] += 1;
+											potValue.OilCatDict[zone.OilCatCode] += 1;
 										}
 										else
 										{
-											potValue.OilCatDict[safeZone.OilCatCode] = 1;
+											potValue.OilCatDict[zone.OilCatCode] = 1;
 										}
 										if( potValue.EsiTypeDict.ContainsKey( safeEsiType ) )
 										{
@@ -1260,7 +1255,7 @@ namespace SnapZones
 										// DateTime.MinValue. That date never beats a real date and
 										// only ties with other unreadable ones.
 										DateTime surveyDate = DateTime.MinValue;
-										DateTime.TryParse( safeZone.Date, out surveyDate );
+										DateTime.TryParse( zone.Date, out surveyDate );
 
 										// skip stays true except for an NOO zone in pot A or C.
 										// Only when it is true does the zone update the recent and
@@ -1268,7 +1263,7 @@ namespace SnapZones
 										// and C never gain an entry or a recent/max value from an
 										// NOO zone.
 										bool skip = true;
-										if( ( whichPot == magicPotA || whichPot == magicPotC ) && safeZone.OilCatCode == "NOO" )
+										if( ( whichPot == magicPotA || whichPot == magicPotC ) && zone.OilCatCode == "NOO" )
 										{
 											skip = false;
 										}
@@ -1280,10 +1275,10 @@ namespace SnapZones
 											// according to GetOilingValue.
 											if( surveyDate > potValue.MostRecentSurveyDate
 												||
-												( surveyDate == potValue.MostRecentSurveyDate && GetOilingValue( safeZone.OilCatCode ) > GetOilingValue( potValue.MostRecentOilingCat ) )
+												( surveyDate == potValue.MostRecentSurveyDate && GetOilingValue( zone.OilCatCode ) > GetOilingValue( potValue.MostRecentOilingCat ) )
 											)
 											{
-												potValue.MostRecentOilingCat = safeZone.OilCatCode;
+												potValue.MostRecentOilingCat = zone.OilCatCode;
 												potValue.MostRecentSurveyDate = surveyDate;
 												// Only surveys on or after the fixed cutoff date
 												// feed the Stage III fields. Earlier surveys leave
@@ -1291,19 +1286,19 @@ namespace SnapZones
 												// out of every Stage III figure.
 												if( surveyDate >= new DateTime( 2010, 09, 01 ) )
 												{
-													potValue.MostRecentOilingCatStageIIIOnly = safeZone.OilCatCode;
+													potValue.MostRecentOilingCatStageIIIOnly = zone.OilCatCode;
 												}
-												potValue.MostRecentZoneName = safeZone.ZoneName;
+												potValue.MostRecentZoneName = zone.ZoneName;
 											}
-											if( GetOilingValue( safeZone.OilCatCode ) > GetOilingValue( potValue.MaxOilingCat ) )
+											if( GetOilingValue( zone.OilCatCode ) > GetOilingValue( potValue.MaxOilingCat ) )
 											{
-												potValue.MaxOilingCat = safeZone.OilCatCode;
+												potValue.MaxOilingCat = zone.OilCatCode;
 												if( surveyDate >= new DateTime( 2010, 09, 01 ) )
 												{
-													potValue.MaxOilingCatStageIIIOnly = safeZone.OilCatCode;
+													potValue.MaxOilingCatStageIIIOnly = zone.OilCatCode;
 												}
 												potValue.MaxSurveyDate = surveyDate;
-												potValue.MaxZoneName = safeZone.ZoneName;
+												potValue.MaxZoneName = zone.ZoneName;
 											}
 										}
 									}
@@ -1312,32 +1307,32 @@ namespace SnapZones
 										// This is the first instance of the segment piece, so initialize it
 										double pieceLength = MyDistBetweenPointsInMeters( segment.SplitPoints[subGeometryIndex1][k], segment.SplitPoints[subGeometryIndex1][k + 1] );
 										MagicPotValue potValue = new MagicPotValue();
-										potValue.OilCatDict[safeZone.OilCatCode] = 1;
+										potValue.OilCatDict[zone.OilCatCode] = 1;
 										potValue.DistInMeters = pieceLength;
 										potValue.EsiTypeDict[safeEsiType] = 1;
 
-										potValue.MostRecentOilingCat = safeZone.OilCatCode;
+										potValue.MostRecentOilingCat = zone.OilCatCode;
 										DateTime surveyDate = DateTime.MinValue;
-										DateTime.TryParse( safeZone.Date, out surveyDate );
+										DateTime.TryParse( zone.Date, out surveyDate );
 										potValue.MostRecentSurveyDate = surveyDate;
 										if( surveyDate >= new DateTime( 2010, 09, 01 ) )
 										{
-											potValue.MostRecentOilingCatStageIIIOnly = safeZone.OilCatCode;
+											potValue.MostRecentOilingCatStageIIIOnly = zone.OilCatCode;
 										}
 
-										potValue.MostRecentZoneName = safeZone.ZoneName;
+										potValue.MostRecentZoneName = zone.ZoneName;
 
-										potValue.MaxOilingCat = safeZone.OilCatCode;
+										potValue.MaxOilingCat = zone.OilCatCode;
 										if( surveyDate >= new DateTime( 2010, 09, 01 ) )
 										{
-											potValue.MaxOilingCatStageIIIOnly = safeZone.OilCatCode;
+											potValue.MaxOilingCatStageIIIOnly = zone.OilCatCode;
 										}
 										potValue.MaxSurveyDate = surveyDate;
-										potValue.MaxZoneName = safeZone.ZoneName;
+										potValue.MaxZoneName = zone.ZoneName;
 
 
 										bool skip = true;
-										if( ( whichPot == magicPotA || whichPot == magicPotC ) && safeZone.OilCatCode == "NOO" )
+										if( ( whichPot == magicPotA || whichPot == magicPotC ) && zone.OilCatCode == "NOO" )
 										{
 											skip = false;
 										}
@@ -1381,8 +1376,7 @@ namespace SnapZones
 			double sumOfZoneLengthsWithoutSegments = 0.0;
 			foreach( SnapZone zone in zonesWithoutSegments )
 			{
-				SnapZone safeZone = zone;
-				sumOfZoneLengthsWithoutSegments += safeZone.Length;
+				sumOfZoneLengthsWithoutSegments += zone.Length;
 			}
 			AddOutputLine( true, false, false, "" );
 			AddOutputLine( true, false, false, "zonesWithoutSegments in miles: " + ( sumOfZoneLengthsWithoutSegments / MILESTOMETERS ).ToString( "0.000" ) );
@@ -1433,12 +1427,11 @@ namespace SnapZones
 			Dictionary<string, double> segSnappedValuesMostRecentOilingStageIIIOnly = new Dictionary<string, double>();
 			foreach( string dictKey in magicPot.Keys )
 			{
-				string safeKey = dictKey;
-				MagicPotValue value = magicPot[safeKey];
+				MagicPotValue value = magicPot[dictKey];
 				// The segment name is the part of the pot key before the first comma. Segment
 				// names must therefore not contain commas, or the per-segment and state/county
 				// keys split wrongly.
-				string segmentKey = safeKey.Split( ",".ToCharArray() )[0];
+				string segmentKey = dictKey.Split( ",".ToCharArray() )[0];
 				if( nooZonesCountTowardLengthTotals || ( GetMaxOilingString( value.OilCatDict ) != "NOO" ) )
 				{
 					if( segSnappedValuesMaxOiling.ContainsKey( segmentKey ) )
@@ -1559,9 +1552,8 @@ namespace SnapZones
 			Dictionary<string, double> segSnappedValues3 = new Dictionary<string, double>();
 			foreach( string dictKey in magicPot.Keys )
 			{
-				string safeKey = dictKey;
-				MagicPotValue value = magicPot[safeKey];
-				string segmentKey = safeKey.Split( ",".ToCharArray() )[0];
+				MagicPotValue value = magicPot[dictKey];
+				string segmentKey = dictKey.Split( ",".ToCharArray() )[0];
 				// The state is the first two characters of the segment name and the county is the
 				// first four (see below). A name shorter than that makes Substring throw.
 				string stateKey = segmentKey.Substring( 0, 2 );
@@ -1601,15 +1593,12 @@ namespace SnapZones
 			// Only the listed states, habitats and categories are printed. Totals under any other
 			// key, such as an empty category from GetMaxOilingString, are collected but never
 			// appear.
-			foreach( string safeStateName in snapStates[icpIndex] )
+			foreach( string stateName in snapStates[icpIndex] )
 			{
-				string stateName = safeStateName;
-				foreach( string safeHabitat in new string[] { "Beach", "Marsh", "Other" } )
+				foreach( string habitatName in new string[] { "Beach", "Marsh", "Other" } )
 				{
-					string habitatName = safeHabitat;
-					foreach( string safeOilCat in new string[] { "Heavy", "Moderate", "Light", "Very_Light", "Heavy_TB", "Mod_TB", "Light_TB", "Neg_TB", "NOO" } )
+					foreach( string oilCat in new string[] { "Heavy", "Moderate", "Light", "Very_Light", "Heavy_TB", "Mod_TB", "Light_TB", "Neg_TB", "NOO" } )
 					{
-						string oilCat = safeOilCat;
 						string combinedKey = stateName + "\t" + habitatName + "\t" + oilCat;
 						if( !segSnappedValues.ContainsKey( combinedKey ) )
 						{
@@ -1625,15 +1614,12 @@ namespace SnapZones
 			// This header names County but the rows are keyed by state, habitat and category, the
 			// same as the MAX OILING table above.
 			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "County\tHabitat\tSnapped Length (mi)\tSnapped Length (mi) rounded" );
-			foreach( string safeStateName in snapStates[icpIndex] )
+			foreach( string stateName in snapStates[icpIndex] )
 			{
-				string stateName = safeStateName;
-				foreach( string safeHabitat in new string[] { "Beach", "Marsh", "Other" } )
+				foreach( string habitatName in new string[] { "Beach", "Marsh", "Other" } )
 				{
-					string habitatName = safeHabitat;
-					foreach( string safeOilCat in new string[] { "Heavy", "Moderate", "Light", "Very_Light", "Heavy_TB", "Mod_TB", "Light_TB", "Neg_TB", "NOO" } )
+					foreach( string oilCat in new string[] { "Heavy", "Moderate", "Light", "Very_Light", "Heavy_TB", "Mod_TB", "Light_TB", "Neg_TB", "NOO" } )
 					{
-						string oilCat = safeOilCat;
 						string combinedKey = stateName + "\t" + habitatName + "\t" + oilCat;
 						if( !segSnappedValues2.ContainsKey( combinedKey ) )
 						{
@@ -1647,15 +1633,12 @@ namespace SnapZones
 
 			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "By-habitat oiling lengths using MOST-RECENT OILING STAGE III ONLY" );
 			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "County\tHabitat\tSnapped Length (mi)\tSnapped Length (mi) rounded" );
-			foreach( string safeStateName in snapStates[icpIndex] )
+			foreach( string stateName in snapStates[icpIndex] )
 			{
-				string stateName = safeStateName;
-				foreach( string safeHabitat in new string[] { "Beach", "Marsh", "Other" } )
+				foreach( string habitatName in new string[] { "Beach", "Marsh", "Other" } )
 				{
-					string habitatName = safeHabitat;
-					foreach( string safeOilCat in new string[] { "Heavy", "Moderate", "Light", "Very_Light", "Heavy_TB", "Mod_TB", "Light_TB", "Neg_TB", "NOO" } )
+					foreach( string oilCat in new string[] { "Heavy", "Moderate", "Light", "Very_Light", "Heavy_TB", "Mod_TB", "Light_TB", "Neg_TB", "NOO" } )
 					{
-						string oilCat = safeOilCat;
 						string combinedKey = stateName + "\t" + habitatName + "\t" + oilCat;
 						if( !segSnappedValues3.ContainsKey( combinedKey ) )
 						{
@@ -1679,9 +1662,8 @@ namespace SnapZones
 			// rows here therefore appear in all four reports that hold NOO pieces.
 			foreach( string dictKey in magicPot.Keys )
 			{
-				string safeKey = dictKey;
-				MagicPotValue value = magicPot[safeKey];
-				string segmentKey = safeKey.Split( ",".ToCharArray() )[0];
+				MagicPotValue value = magicPot[dictKey];
+				string segmentKey = dictKey.Split( ",".ToCharArray() )[0];
 				string countyKey = segmentKey.Substring( 0, 4 );
 				string oilingKey = GetMaxOilingString( value.OilCatDict );
 				string bigKey = countyKey + "\t" + oilingKey;
@@ -1712,12 +1694,10 @@ namespace SnapZones
 			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "--------" );
 			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "By-category oiling lengths using MAX OILING" );
 			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "County\tOiling Category\tSnapped Length (mi)\tSnapped Length (mi) rounded" );
-			foreach( string safeCounty in snapCounties[icpIndex] )
+			foreach( string county in snapCounties[icpIndex] )
 			{
-				string county = safeCounty;
-				foreach( string safeOilCat in new string[] { "Heavy", "Moderate", "Light", "Very_Light", "Heavy_TB", "Mod_TB", "Light_TB", "Neg_TB", "NOO", "Undefined" } )
+				foreach( string oilCat in new string[] { "Heavy", "Moderate", "Light", "Very_Light", "Heavy_TB", "Mod_TB", "Light_TB", "Neg_TB", "NOO", "Undefined" } )
 				{
-					string oilCat = safeOilCat;
 					string bigKey = county + "\t" + oilCat;
 					if( !seeWhatIDidValues.ContainsKey( bigKey ) )
 					{
@@ -1730,12 +1710,10 @@ namespace SnapZones
 
 			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "By-category oiling lengths using MOST-RECENT OILING" );
 			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "County\tOiling Category\tSnapped Length (mi)\tSnapped Length (mi) rounded" );
-			foreach( string safeCounty in snapCounties[icpIndex] )
+			foreach( string county in snapCounties[icpIndex] )
 			{
-				string county = safeCounty;
-				foreach( string safeOilCat in new string[] { "Heavy", "Moderate", "Light", "Very_Light", "Heavy_TB", "Mod_TB", "Light_TB", "Neg_TB", "NOO", "Undefined" } )
+				foreach( string oilCat in new string[] { "Heavy", "Moderate", "Light", "Very_Light", "Heavy_TB", "Mod_TB", "Light_TB", "Neg_TB", "NOO", "Undefined" } )
 				{
-					string oilCat = safeOilCat;
 					string bigKey = county + "\t" + oilCat;
 					if( !seeWhatIDidValues2.ContainsKey( bigKey ) )
 					{
@@ -1748,12 +1726,10 @@ namespace SnapZones
 
 			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "By-category oiling lengths using MOST-RECENT OILING STAGE III ONLY" );
 			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "County\tOiling Category\tSnapped Length (mi)\tSnapped Length (mi) rounded" );
-			foreach( string safeCounty in snapCounties[icpIndex] )
+			foreach( string county in snapCounties[icpIndex] )
 			{
-				string county = safeCounty;
-				foreach( string safeOilCat in new string[] { "Heavy", "Moderate", "Light", "Very_Light", "Heavy_TB", "Mod_TB", "Light_TB", "Neg_TB", "NOO", "Undefined" } )
+				foreach( string oilCat in new string[] { "Heavy", "Moderate", "Light", "Very_Light", "Heavy_TB", "Mod_TB", "Light_TB", "Neg_TB", "NOO", "Undefined" } )
 				{
-					string oilCat = safeOilCat;
 					string bigKey = county + "\t" + oilCat;
 					if( !seeWhatIDidValues3.ContainsKey( bigKey ) )
 					{
@@ -1800,10 +1776,9 @@ namespace SnapZones
 				double countyTotal = 0.0;
 				foreach( SnapSegment segment in gisSegments )
 				{
-					SnapSegment safeSegment = segment;
-					if( safeSegment.SegNum.StartsWith( countyPrefix ) )
+					if( segment.SegNum.StartsWith( countyPrefix ) )
 					{
-						countyTotal += safeSegment.OiledDistanceInMetersMaxOiling;
+						countyTotal += segment.OiledDistanceInMetersMaxOiling;
 					}
 				}
 				AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, String.Format( "{0}\t{1}\t{2}", countyPrefix, ( countyTotal / MILESTOMETERS ).ToString( "0.000" ), ( countyTotal / MILESTOMETERS ).ToString( "0.0" ) ) );
@@ -1823,10 +1798,9 @@ namespace SnapZones
 				double countyTotal = 0.0;
 				foreach( SnapSegment segment in gisSegments )
 				{
-					SnapSegment safeSegment = segment;
-					if( safeSegment.SegNum.StartsWith( countyPrefix ) )
+					if( segment.SegNum.StartsWith( countyPrefix ) )
 					{
-						countyTotal += safeSegment.OiledDistanceInMetersMostRecentOiling;
+						countyTotal += segment.OiledDistanceInMetersMostRecentOiling;
 					}
 				}
 				AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, String.Format( "{0}\t{1}\t{2}", countyPrefix, ( countyTotal / MILESTOMETERS ).ToString( "0.000" ), ( countyTotal / MILESTOMETERS ).ToString( "0.0" ) ) );
@@ -1844,10 +1818,9 @@ namespace SnapZones
 				double countyTotal = 0.0;
 				foreach( SnapSegment segment in gisSegments )
 				{
-					SnapSegment safeSegment = segment;
-					if( safeSegment.SegNum.StartsWith( countyPrefix ) )
+					if( segment.SegNum.StartsWith( countyPrefix ) )
 					{
-						countyTotal += safeSegment.OiledDistanceInMetersMostRecentOilingStageIIIOnly;
+						countyTotal += segment.OiledDistanceInMetersMostRecentOilingStageIIIOnly;
 					}
 				}
 				AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, String.Format( "{0}\t{1}\t{2}", countyPrefix, ( countyTotal / MILESTOMETERS ).ToString( "0.000" ), ( countyTotal / MILESTOMETERS ).ToString( "0.0" ) ) );
