@@ -195,8 +195,7 @@ namespace SnapZones
 					// Points, FullBounds and SubBounds are filled in place. SubBounds gets one
 					// rectangle per sub-line, in the same order as Points, and SplitPoints later
 					// keeps that same order.
-					double length = ReadGISGeometry( feature, newSegment.Points, newSegment.FullBounds, newSegment.SubBounds );
-					newSegment.MyLength = length;
+					newSegment.MyLength = ReadGISGeometry( feature, newSegment.Points, newSegment.FullBounds, newSegment.SubBounds );
 
 					gisSegments.Add( newSegment );
 
@@ -573,8 +572,7 @@ namespace SnapZones
 			// callers treat that as the endpoint.
 			if( a6 == 0 )
 				return 1;
-			double a = a5 / a6;
-			return a;
+			return a5 / a6;
 		}
 
 		// Longitudes are scaled by the cosine of the average latitude;
@@ -586,8 +584,7 @@ namespace SnapZones
 			// example, at 30° the cosine is about 0.866, so 0.01° of longitude counts as 0.00866°.
 			double avgLat = (w1.Y + w2.Y) / 2 * 0.017453292519943295;
 			double gx = Math.Cos( avgLat );
-			double a = FindAlphaNoCorrection( new Point( p.X * gx, p.Y ), new Point( w1.X * gx, w1.Y ), new Point( w2.X * gx, w2.Y ) );
-			return a;
+			return FindAlphaNoCorrection( new Point( p.X * gx, p.Y ), new Point( w1.X * gx, w1.Y ), new Point( w2.X * gx, w2.Y ) );
 		}
 
 		private Point FindClosestPointOnSegment( Point p, Point w1, Point w2 )
@@ -605,8 +602,7 @@ namespace SnapZones
 			else
 			{
 				// the nearest point lies between w1 and w2
-				Point res = new Point( ( 1.0 - alpha ) * w1.X + alpha * w2.X, ( 1.0 - alpha ) * w1.Y + alpha * w2.Y );
-				return res;
+				return new Point( ( 1.0 - alpha ) * w1.X + alpha * w2.X, ( 1.0 - alpha ) * w1.Y + alpha * w2.Y );
 			}
 		}
 
@@ -659,9 +655,7 @@ namespace SnapZones
 			double degreesLen = Math.Sqrt( Math.Pow( xy, 2 ) + Math.Pow( p1.Y - p2.Y, 2 ) );
 			// Degrees are converted with METERSPERDEGREELAT, so 0.001° of latitude is about 111.1
 			// m.
-			double m3 = degreesLen * METERSPERDEGREELAT;
-
-			return m3;
+			return degreesLen * METERSPERDEGREELAT;
 		}
 
 		// NOTE that this method can add up to maxNumSplits split points per pair of ORIGINAL segment linestring points
@@ -697,7 +691,7 @@ namespace SnapZones
 							numIntermediatePoints = Math.Min( numIntermediatePoints, maxNumSplits );
 							for( int t = 0; t < numIntermediatePoints; t++ )
 							{
-								double alpha = (double)( t + 1 ) / (double)( numIntermediatePoints + 1.0 );
+								double alpha = ( t + 1 ) / ( numIntermediatePoints + 1.0 );
 								Point pIntermediate = new Point( alpha * point2.X + ( 1.0 - alpha ) * point1.X,
 																																alpha * point2.Y + ( 1.0 - alpha ) * point1.Y );
 								lp.Add( pIntermediate );
@@ -2103,8 +2097,7 @@ namespace SnapZones
 					layer.CreateFeature( feature );
 
 					double tempDbg = MyDistBetweenPointsInMeters( segment.Wp1, segment.Wp2 );
-					string dbgStr = String.Format( "({0}, {1}) to ({2}, {3}) = {4}", segment.Wp1.X, segment.Wp1.Y, segment.Wp2.X, segment.Wp2.Y, tempDbg );
-					swDebug.WriteLine( dbgStr );
+					swDebug.WriteLine( String.Format( "({0}, {1}) to ({2}, {3}) = {4}", segment.Wp1.X, segment.Wp1.Y, segment.Wp2.X, segment.Wp2.Y, tempDbg ) );
 					debugLength += tempDbg;
 				}
 
