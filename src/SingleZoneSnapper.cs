@@ -222,10 +222,10 @@ namespace SnapZones
 			// by both passes. Any other code, including "Undefined" and "", is only logged as
 			// excluded.
 			string[] safeOilCats = new string[] { "Heavy", "Moderate", "Light", "Very_Light", "Heavy_TB", "Mod_TB", "Light_TB", "Neg_TB", "NOO" };
-			Dictionary<string, object> safeOilCats2 = new Dictionary<string, object>();
+			Dictionary<string, object> safeOilCatsDict = new Dictionary<string, object>();
 			foreach( string kw in safeOilCats )
 			{
-				safeOilCats2[kw.ToLower()] = null;
+				safeOilCatsDict[kw.ToLower()] = null;
 			}
 			Dictionary<string, object> nonSafeOilCatsDict = new Dictionary<string, object>();
 
@@ -324,7 +324,7 @@ namespace SnapZones
 						gisZonesNoOilCat.Add( newZone );
 					}
 				
-					if( safeOilCats2.ContainsKey( newZone.OilCatCode.ToLower() ) )
+					if( safeOilCatsDict.ContainsKey( newZone.OilCatCode.ToLower() ) )
 					{
 						gisZonesOiled.Add( newZone );
 					}
@@ -454,10 +454,10 @@ namespace SnapZones
 			// This list must match the one in ReadGISZones, so that a clone enters the oiled set
 			// exactly when its original did.
 			string[] safeOilCats = new string[] { "Heavy", "Moderate", "Light", "Very_Light", "Heavy_TB", "Mod_TB", "Light_TB", "Neg_TB", "NOO" };
-			Dictionary<string, object> safeOilCats2 = new Dictionary<string, object>();
+			Dictionary<string, object> safeOilCatsDict = new Dictionary<string, object>();
 			foreach( string kw in safeOilCats )
 			{
-				safeOilCats2[kw.ToLower()] = null;
+				safeOilCatsDict[kw.ToLower()] = null;
 			}
 
 			// for each zone, if the zone's segment has a parent, duplicate
@@ -502,7 +502,7 @@ namespace SnapZones
 					gisZonesNoOilCat.Add( zone );
 				}
 
-				if( safeOilCats2.ContainsKey( zone.OilCatCode.ToLower() ) )
+				if( safeOilCatsDict.ContainsKey( zone.OilCatCode.ToLower() ) )
 				{
 					gisZonesOiled.Add( zone );
 				}
@@ -751,7 +751,7 @@ namespace SnapZones
 		private int InsertSnapPointAtNearestPoint( Point p, SnapSegment segment, int onlySubListIndexToConsider )
 		{
 			// Find the line piece that p is closest to
-			int whichSubListIndex = -1, wherewherewhere = -1; double smallestDist = Double.MaxValue;
+			int whichSubListIndex = -1, whichPointIndex = -1; double smallestDist = Double.MaxValue;
 			int whichSubsublist = 0;
 			while( whichSubsublist < segment.SplitPoints.Count )
 			{
@@ -780,7 +780,7 @@ namespace SnapZones
 					if( dist < smallestDist )
 					{
 						whichSubListIndex = whichSubsublist;
-						wherewherewhere = i;
+						whichPointIndex = i;
 						smallestDist = dist;
 					}
 				}
@@ -793,8 +793,8 @@ namespace SnapZones
 
 			// Insert the point
 			List<Point> insertionList = segment.SplitPoints[whichSubListIndex];
-			Point insertionPoint1 = insertionList[wherewherewhere];
-			Point insertionPoint2 = insertionList[wherewherewhere + 1];
+			Point insertionPoint1 = insertionList[whichPointIndex];
+			Point insertionPoint2 = insertionList[whichPointIndex + 1];
 			double pAlpha = FindAlpha( p, insertionPoint1, insertionPoint2 );
 			Point pClosestPoint = FindClosestPointOnSegment( p, insertionPoint1, insertionPoint2 );
 			// A new vertex is inserted only when the projection falls strictly between the piece's
@@ -811,9 +811,9 @@ namespace SnapZones
 				{
 					// Later zones see this vertex too, so shared endpoints are inserted only once
 					// and the pieces inside them stay whole.
-					insertionList.Insert( wherewherewhere + 1, pClosestPoint );
-					System.Diagnostics.Debug.Assert( insertionList[wherewherewhere] == insertionPoint1 );
-					System.Diagnostics.Debug.Assert( insertionList[wherewherewhere + 2] == insertionPoint2 );
+					insertionList.Insert( whichPointIndex + 1, pClosestPoint );
+					System.Diagnostics.Debug.Assert( insertionList[whichPointIndex] == insertionPoint1 );
+					System.Diagnostics.Debug.Assert( insertionList[whichPointIndex + 2] == insertionPoint2 );
 				}
 				else
 				{
@@ -999,7 +999,7 @@ namespace SnapZones
 		/// </summary>
 		private void SnappedZoneReport()
 		{
-			int icpIndex = 0;
+			int countySetIndex = 0;
 			// if no segments are in the first set of counties but some are in the second, report on the second set
 			int numLACountySegments = 0;
 			foreach( string countyPrefix in snapCounties[0] )
@@ -1025,13 +1025,13 @@ namespace SnapZones
 			}
 			if( numLACountySegments == 0 && numStateCountySegments > 0 )
 			{
-				icpIndex = 1;
+				countySetIndex = 1;
 			}
 			
-			ComputeSnappedMilesOiled( icpIndex );
+			ComputeSnappedMilesOiled( countySetIndex );
 		}
 		
-		private void ComputeSnappedMilesOiled( int icpIndex )
+		private void ComputeSnappedMilesOiled( int countySetIndex )
 		{
 			//
 			// Write the oiled zones as they were read
@@ -1190,7 +1190,7 @@ namespace SnapZones
 								// on a piece add to its category and ESI counts, but DistInMeters
 								// is set only once. This keeps overlapping surveys from counting
 								// the same shoreline twice.
-								string tempKeyEnd = key + "," + subGeometryIndex1.ToString() + "," + k.ToString();
+								string potKey = key + "," + subGeometryIndex1.ToString() + "," + k.ToString();
 								int whichMagicPot;
 								// All four pots receive the same pieces. They differ only in how
 								// NOO zones are handled below and in which report flags read them
@@ -1225,9 +1225,9 @@ namespace SnapZones
 									{
 										safeEsiType = gisSegmentsByName[zone.SegNum].ESIType;
 									}
-									if( whichPot.ContainsKey( tempKeyEnd ) )
+									if( whichPot.ContainsKey( potKey ) )
 									{
-										MagicPotValue potValue = whichPot[tempKeyEnd];
+										MagicPotValue potValue = whichPot[potKey];
 										if( potValue.OilCatDict.ContainsKey( zone.OilCatCode ) )
 										{
 											potValue.OilCatDict[zone.OilCatCode] += 1;
@@ -1332,13 +1332,13 @@ namespace SnapZones
 										}
 										if( skip )
 										{
-											whichPot.Add( tempKeyEnd, potValue );
+											whichPot.Add( potKey, potValue );
 											// The segment list keeps the order in which pieces
 											// were first added. The MIE and shapefile outputs
 											// follow that order, and each key appears in the list
 											// exactly once because it is added together with the
 											// dictionary entry.
-											whichListPot.Add( new MagicPotSegment( tempKeyEnd, segment.SplitPoints[subGeometryIndex1][k], segment.SplitPoints[subGeometryIndex1][k + 1] ) );
+											whichListPot.Add( new MagicPotSegment( potKey, segment.SplitPoints[subGeometryIndex1][k], segment.SplitPoints[subGeometryIndex1][k + 1] ) );
 										}
 									}
 								}
@@ -1378,13 +1378,13 @@ namespace SnapZones
 			// Letters A to D line up with the flag pairs written into the report headers.
 			// AddOutputLine routes each call's lines to the matching file using those same two
 			// flags.
-			ComputeSnappedMilesOiledOutput( icpIndex, "A", magicPotA, magicPotSegmentsA, false, false );
-			ComputeSnappedMilesOiledOutput( icpIndex, "B", magicPotB, magicPotSegmentsB, true, false );
-			ComputeSnappedMilesOiledOutput( icpIndex, "C", magicPotC, magicPotSegmentsC, false, true );
-			ComputeSnappedMilesOiledOutput( icpIndex, "D", magicPotD, magicPotSegmentsD, true, true );
+			ComputeSnappedMilesOiledOutput( countySetIndex, "A", magicPotA, magicPotSegmentsA, false, false );
+			ComputeSnappedMilesOiledOutput( countySetIndex, "B", magicPotB, magicPotSegmentsB, true, false );
+			ComputeSnappedMilesOiledOutput( countySetIndex, "C", magicPotC, magicPotSegmentsC, false, true );
+			ComputeSnappedMilesOiledOutput( countySetIndex, "D", magicPotD, magicPotSegmentsD, true, true );
 		}
 
-		void ComputeSnappedMilesOiledOutput( int icpIndex, string magicPotLetter, Dictionary<string, MagicPotValue> magicPot, List<MagicPotSegment> magicPotSegments, bool includeNooZones, bool nooZonesCountTowardLengthTotals )
+		void ComputeSnappedMilesOiledOutput( int countySetIndex, string magicPotLetter, Dictionary<string, MagicPotValue> magicPot, List<MagicPotSegment> magicPotSegments, bool includeNooZones, bool nooZonesCountTowardLengthTotals )
 		{
 			WriteMagicPotToMIEFile( magicPotSegments, Path.Combine( outputDirectory, "magic-pot_" + fileDateMarker + "_" + magicPotLetter + ".MIE" ) );
 			WriteMagicPotToShapeFile( magicPotSegments, magicPot, Path.Combine( outputDirectory, "OiledLineSegments_" + fileDateMarker + "_" + magicPotLetter + ".shp" ) );
@@ -1532,18 +1532,18 @@ namespace SnapZones
 			// Output the footer report
 			//
 
-			double mphMaxOiling = oiledDistanceMaxOiling / MILESTOMETERS;
-			double mphMostRecentOiling = oiledDistanceMostRecentOiling / MILESTOMETERS;
-			double mphMostRecentOilingStageIIIOnly = oiledDistanceMostRecentOilingStageIIIOnly / MILESTOMETERS;
-			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "snappedZones miles using MAX OILING: " + mphMaxOiling.ToString( "0.000" ) );
-			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "snappedZones miles using MOST-RECENT OILING: " + mphMostRecentOiling.ToString( "0.000" ) );
-			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "snappedZones miles using MOST-RECENT OILING STAGE III ONLY: " + mphMostRecentOilingStageIIIOnly.ToString( "0.000" ) );
+			double milesMaxOiling = oiledDistanceMaxOiling / MILESTOMETERS;
+			double milesMostRecentOiling = oiledDistanceMostRecentOiling / MILESTOMETERS;
+			double milesMostRecentOilingStageIIIOnly = oiledDistanceMostRecentOilingStageIIIOnly / MILESTOMETERS;
+			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "snappedZones miles using MAX OILING: " + milesMaxOiling.ToString( "0.000" ) );
+			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "snappedZones miles using MOST-RECENT OILING: " + milesMostRecentOiling.ToString( "0.000" ) );
+			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "snappedZones miles using MOST-RECENT OILING STAGE III ONLY: " + milesMostRecentOilingStageIIIOnly.ToString( "0.000" ) );
 			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "" );
 			
 
-			Dictionary<string, double> segSnappedValues = new Dictionary<string, double>();
-			Dictionary<string, double> segSnappedValues2 = new Dictionary<string, double>();
-			Dictionary<string, double> segSnappedValues3 = new Dictionary<string, double>();
+			Dictionary<string, double> habitatValuesMaxOiling = new Dictionary<string, double>();
+			Dictionary<string, double> habitatValuesMostRecentOiling = new Dictionary<string, double>();
+			Dictionary<string, double> habitatValuesMostRecentOilingStageIIIOnly = new Dictionary<string, double>();
 			foreach( string dictKey in magicPot.Keys )
 			{
 				MagicPotValue value = magicPot[dictKey];
@@ -1558,27 +1558,27 @@ namespace SnapZones
 				string bigKey = stateKey + "\t" + habitatKey + "\t" + oilingKey;
 				if( nooZonesCountTowardLengthTotals || ( GetMaxOilingString( value.OilCatDict ) != "NOO" ) )
 				{
-					if( !segSnappedValues.ContainsKey( bigKey ) )
+					if( !habitatValuesMaxOiling.ContainsKey( bigKey ) )
 					{
-						segSnappedValues[bigKey] = 0.0;
+						habitatValuesMaxOiling[bigKey] = 0.0;
 					}
-					segSnappedValues[bigKey] += value.DistInMeters / MILESTOMETERS;
+					habitatValuesMaxOiling[bigKey] += value.DistInMeters / MILESTOMETERS;
 				}
 				if( nooZonesCountTowardLengthTotals || ( value.MostRecentOilingCat != "NOO" ) )
 				{
-					if( !segSnappedValues2.ContainsKey( bigKey ) )
+					if( !habitatValuesMostRecentOiling.ContainsKey( bigKey ) )
 					{
-						segSnappedValues2[bigKey] = 0.0;
+						habitatValuesMostRecentOiling[bigKey] = 0.0;
 					}
-					segSnappedValues2[bigKey] += value.DistInMeters / MILESTOMETERS;
+					habitatValuesMostRecentOiling[bigKey] += value.DistInMeters / MILESTOMETERS;
 				}
 				if( value.MostRecentOilingCatStageIIIOnly != "" && ( nooZonesCountTowardLengthTotals || ( value.MostRecentOilingCatStageIIIOnly != "NOO" ) ) )
 				{
-					if( !segSnappedValues3.ContainsKey( bigKey ) )
+					if( !habitatValuesMostRecentOilingStageIIIOnly.ContainsKey( bigKey ) )
 					{
-						segSnappedValues3[bigKey] = 0.0;
+						habitatValuesMostRecentOilingStageIIIOnly[bigKey] = 0.0;
 					}
-					segSnappedValues3[bigKey] += value.DistInMeters / MILESTOMETERS;
+					habitatValuesMostRecentOilingStageIIIOnly[bigKey] += value.DistInMeters / MILESTOMETERS;
 				}
 			}
 			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "--------" );
@@ -1587,18 +1587,18 @@ namespace SnapZones
 			// Only the listed states, habitats and categories are printed. Totals under any other
 			// key, such as an empty category from GetMaxOilingString, are collected but never
 			// appear.
-			foreach( string stateName in snapStates[icpIndex] )
+			foreach( string stateName in snapStates[countySetIndex] )
 			{
 				foreach( string habitatName in new string[] { "Beach", "Marsh", "Other" } )
 				{
 					foreach( string oilCat in new string[] { "Heavy", "Moderate", "Light", "Very_Light", "Heavy_TB", "Mod_TB", "Light_TB", "Neg_TB", "NOO" } )
 					{
 						string combinedKey = stateName + "\t" + habitatName + "\t" + oilCat;
-						if( !segSnappedValues.ContainsKey( combinedKey ) )
+						if( !habitatValuesMaxOiling.ContainsKey( combinedKey ) )
 						{
 							continue;
 						}
-						AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, combinedKey + "\t" + segSnappedValues[combinedKey].ToString( "0.000" ) + "\t" + segSnappedValues[combinedKey].ToString( "0.0" ) );
+						AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, combinedKey + "\t" + habitatValuesMaxOiling[combinedKey].ToString( "0.000" ) + "\t" + habitatValuesMaxOiling[combinedKey].ToString( "0.0" ) );
 					}
 				}
 			}
@@ -1608,18 +1608,18 @@ namespace SnapZones
 			// This header names County but the rows are keyed by state, habitat and category, the
 			// same as the MAX OILING table above.
 			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "County\tHabitat\tSnapped Length (mi)\tSnapped Length (mi) rounded" );
-			foreach( string stateName in snapStates[icpIndex] )
+			foreach( string stateName in snapStates[countySetIndex] )
 			{
 				foreach( string habitatName in new string[] { "Beach", "Marsh", "Other" } )
 				{
 					foreach( string oilCat in new string[] { "Heavy", "Moderate", "Light", "Very_Light", "Heavy_TB", "Mod_TB", "Light_TB", "Neg_TB", "NOO" } )
 					{
 						string combinedKey = stateName + "\t" + habitatName + "\t" + oilCat;
-						if( !segSnappedValues2.ContainsKey( combinedKey ) )
+						if( !habitatValuesMostRecentOiling.ContainsKey( combinedKey ) )
 						{
 							continue;
 						}
-						AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, combinedKey + "\t" + segSnappedValues2[combinedKey].ToString( "0.000" ) + "\t" + segSnappedValues2[combinedKey].ToString( "0.0" ) );
+						AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, combinedKey + "\t" + habitatValuesMostRecentOiling[combinedKey].ToString( "0.000" ) + "\t" + habitatValuesMostRecentOiling[combinedKey].ToString( "0.0" ) );
 					}
 				}
 			}
@@ -1627,18 +1627,18 @@ namespace SnapZones
 
 			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "By-habitat oiling lengths using MOST-RECENT OILING STAGE III ONLY" );
 			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "County\tHabitat\tSnapped Length (mi)\tSnapped Length (mi) rounded" );
-			foreach( string stateName in snapStates[icpIndex] )
+			foreach( string stateName in snapStates[countySetIndex] )
 			{
 				foreach( string habitatName in new string[] { "Beach", "Marsh", "Other" } )
 				{
 					foreach( string oilCat in new string[] { "Heavy", "Moderate", "Light", "Very_Light", "Heavy_TB", "Mod_TB", "Light_TB", "Neg_TB", "NOO" } )
 					{
 						string combinedKey = stateName + "\t" + habitatName + "\t" + oilCat;
-						if( !segSnappedValues3.ContainsKey( combinedKey ) )
+						if( !habitatValuesMostRecentOilingStageIIIOnly.ContainsKey( combinedKey ) )
 						{
 							continue;
 						}
-						AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, combinedKey + "\t" + segSnappedValues3[combinedKey].ToString( "0.000" ) + "\t" + segSnappedValues3[combinedKey].ToString( "0.0" ) );
+						AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, combinedKey + "\t" + habitatValuesMostRecentOilingStageIIIOnly[combinedKey].ToString( "0.000" ) + "\t" + habitatValuesMostRecentOilingStageIIIOnly[combinedKey].ToString( "0.0" ) );
 					}
 				}
 			}
@@ -1649,9 +1649,9 @@ namespace SnapZones
 			// BY COUNTY, BY-CATEGORY LENGTHS
 			//
 
-			Dictionary<string, double> seeWhatIDidValues = new Dictionary<string, double>();
-			Dictionary<string, double> seeWhatIDidValues2 = new Dictionary<string, double>();
-			Dictionary<string, double> seeWhatIDidValues3 = new Dictionary<string, double>();
+			Dictionary<string, double> categoryValuesMaxOiling = new Dictionary<string, double>();
+			Dictionary<string, double> categoryValuesMostRecentOiling = new Dictionary<string, double>();
+			Dictionary<string, double> categoryValuesMostRecentOilingStageIIIOnly = new Dictionary<string, double>();
 			// The by-category tables sum every piece in the pot, whatever the NOO flag is. NOO
 			// rows here therefore appear in all four reports that hold NOO pieces.
 			foreach( string dictKey in magicPot.Keys )
@@ -1661,75 +1661,75 @@ namespace SnapZones
 				string countyKey = segmentKey.Substring( 0, 4 );
 				string oilingKey = GetMaxOilingString( value.OilCatDict );
 				string bigKey = countyKey + "\t" + oilingKey;
-				if( !seeWhatIDidValues.ContainsKey( bigKey ) )
+				if( !categoryValuesMaxOiling.ContainsKey( bigKey ) )
 				{
-					seeWhatIDidValues[bigKey] = 0.0;
+					categoryValuesMaxOiling[bigKey] = 0.0;
 				}
-				seeWhatIDidValues[bigKey] += value.DistInMeters / MILESTOMETERS;
+				categoryValuesMaxOiling[bigKey] += value.DistInMeters / MILESTOMETERS;
 
 				string bigKey2 = countyKey + "\t" + value.MostRecentOilingCat;
-				if( !seeWhatIDidValues2.ContainsKey( bigKey2 ) )
+				if( !categoryValuesMostRecentOiling.ContainsKey( bigKey2 ) )
 				{
-					seeWhatIDidValues2[bigKey2] = 0.0;
+					categoryValuesMostRecentOiling[bigKey2] = 0.0;
 				}
-				seeWhatIDidValues2[bigKey2] += value.DistInMeters / MILESTOMETERS;
+				categoryValuesMostRecentOiling[bigKey2] += value.DistInMeters / MILESTOMETERS;
 
 				if( value.MostRecentOilingCatStageIIIOnly != "" )
 				{
 					string bigKey3 = countyKey + "\t" + value.MostRecentOilingCatStageIIIOnly;
-					if( !seeWhatIDidValues3.ContainsKey( bigKey3 ) )
+					if( !categoryValuesMostRecentOilingStageIIIOnly.ContainsKey( bigKey3 ) )
 					{
-						seeWhatIDidValues3[bigKey3] = 0.0;
+						categoryValuesMostRecentOilingStageIIIOnly[bigKey3] = 0.0;
 					}
-					seeWhatIDidValues3[bigKey3] += value.DistInMeters / MILESTOMETERS;
+					categoryValuesMostRecentOilingStageIIIOnly[bigKey3] += value.DistInMeters / MILESTOMETERS;
 				}
 			}
 
 			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "--------" );
 			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "By-category oiling lengths using MAX OILING" );
 			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "County\tOiling Category\tSnapped Length (mi)\tSnapped Length (mi) rounded" );
-			foreach( string county in snapCounties[icpIndex] )
+			foreach( string county in snapCounties[countySetIndex] )
 			{
 				foreach( string oilCat in new string[] { "Heavy", "Moderate", "Light", "Very_Light", "Heavy_TB", "Mod_TB", "Light_TB", "Neg_TB", "NOO", "Undefined" } )
 				{
 					string bigKey = county + "\t" + oilCat;
-					if( !seeWhatIDidValues.ContainsKey( bigKey ) )
+					if( !categoryValuesMaxOiling.ContainsKey( bigKey ) )
 					{
 						continue;
 					}
-					AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, bigKey + "\t" + seeWhatIDidValues[bigKey].ToString( "0.000" ) + "\t" + seeWhatIDidValues[bigKey].ToString( "0.0" ) );
+					AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, bigKey + "\t" + categoryValuesMaxOiling[bigKey].ToString( "0.000" ) + "\t" + categoryValuesMaxOiling[bigKey].ToString( "0.0" ) );
 				}
 			}
 			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "" );
 
 			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "By-category oiling lengths using MOST-RECENT OILING" );
 			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "County\tOiling Category\tSnapped Length (mi)\tSnapped Length (mi) rounded" );
-			foreach( string county in snapCounties[icpIndex] )
+			foreach( string county in snapCounties[countySetIndex] )
 			{
 				foreach( string oilCat in new string[] { "Heavy", "Moderate", "Light", "Very_Light", "Heavy_TB", "Mod_TB", "Light_TB", "Neg_TB", "NOO", "Undefined" } )
 				{
 					string bigKey = county + "\t" + oilCat;
-					if( !seeWhatIDidValues2.ContainsKey( bigKey ) )
+					if( !categoryValuesMostRecentOiling.ContainsKey( bigKey ) )
 					{
 						continue;
 					}
-					AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, bigKey + "\t" + seeWhatIDidValues2[bigKey].ToString( "0.000" ) + "\t" + seeWhatIDidValues2[bigKey].ToString( "0.0" ) );
+					AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, bigKey + "\t" + categoryValuesMostRecentOiling[bigKey].ToString( "0.000" ) + "\t" + categoryValuesMostRecentOiling[bigKey].ToString( "0.0" ) );
 				}
 			}
 			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "" );
 
 			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "By-category oiling lengths using MOST-RECENT OILING STAGE III ONLY" );
 			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "County\tOiling Category\tSnapped Length (mi)\tSnapped Length (mi) rounded" );
-			foreach( string county in snapCounties[icpIndex] )
+			foreach( string county in snapCounties[countySetIndex] )
 			{
 				foreach( string oilCat in new string[] { "Heavy", "Moderate", "Light", "Very_Light", "Heavy_TB", "Mod_TB", "Light_TB", "Neg_TB", "NOO", "Undefined" } )
 				{
 					string bigKey = county + "\t" + oilCat;
-					if( !seeWhatIDidValues3.ContainsKey( bigKey ) )
+					if( !categoryValuesMostRecentOilingStageIIIOnly.ContainsKey( bigKey ) )
 					{
 						continue;
 					}
-					AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, bigKey + "\t" + seeWhatIDidValues3[bigKey].ToString( "0.000" ) + "\t" + seeWhatIDidValues3[bigKey].ToString( "0.0" ) );
+					AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, bigKey + "\t" + categoryValuesMostRecentOilingStageIIIOnly[bigKey].ToString( "0.000" ) + "\t" + categoryValuesMostRecentOilingStageIIIOnly[bigKey].ToString( "0.0" ) );
 				}
 			}
 			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "--------" );
@@ -1739,14 +1739,14 @@ namespace SnapZones
 			// COUNTY REPORT
 			//
 
-			SnappedZoneReportOutput( icpIndex, magicPot, magicPotSegments, segSnappedValuesMaxOiling, segSnappedValuesMostRecentOiling, segSnappedValuesMostRecentOilingStageIIIOnly, includeNooZones, nooZonesCountTowardLengthTotals );
+			SnappedZoneReportOutput( countySetIndex, magicPot, magicPotSegments, segSnappedValuesMaxOiling, segSnappedValuesMostRecentOiling, segSnappedValuesMostRecentOilingStageIIIOnly, includeNooZones, nooZonesCountTowardLengthTotals );
 		}
 		
 		/// <summary>
 		/// The by-county tables read the totals that ComputeSnappedMilesOiledOutput just stored on
 		/// gisSegments. This must run within the same call, before the next pot overwrites them.
 		/// </summary>
-		void SnappedZoneReportOutput( int icpIndex, Dictionary<string, MagicPotValue> magicPot, List<MagicPotSegment> magicPotSegments, Dictionary<string, double> segSnappedValuesMaxOiling, Dictionary<string, double> segSnappedValuesMostRecentOiling, Dictionary<string, double> segSnappedValuesMostRecentOilingStageIIIOnly, bool includeNooZones, bool nooZonesCountTowardLengthTotals )
+		void SnappedZoneReportOutput( int countySetIndex, Dictionary<string, MagicPotValue> magicPot, List<MagicPotSegment> magicPotSegments, Dictionary<string, double> segSnappedValuesMaxOiling, Dictionary<string, double> segSnappedValuesMostRecentOiling, Dictionary<string, double> segSnappedValuesMostRecentOilingStageIIIOnly, bool includeNooZones, bool nooZonesCountTowardLengthTotals )
 		{
 			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "------------------------------------------------------" );
 			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "------------------------------------------------------" );
@@ -1765,7 +1765,7 @@ namespace SnapZones
 			// Counties are matched by name prefix against every segment, so the work grows as
 			// counties times segments. A segment counted under two prefixes would be counted
 			// twice, so prefixes must not nest.
-			foreach( string countyPrefix in snapCounties[icpIndex] )
+			foreach( string countyPrefix in snapCounties[countySetIndex] )
 			{
 				double countyTotal = 0.0;
 				foreach( SnapSegment segment in gisSegments )
@@ -1787,7 +1787,7 @@ namespace SnapZones
 			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "County/Parish\tSnapped oiled shoreline (mi)\tSnapped oiled shoreline (mi) rounded" );
 			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "" );
 			grandTotal = 0.0;
-			foreach( string countyPrefix in snapCounties[icpIndex] )
+			foreach( string countyPrefix in snapCounties[countySetIndex] )
 			{
 				double countyTotal = 0.0;
 				foreach( SnapSegment segment in gisSegments )
@@ -1807,7 +1807,7 @@ namespace SnapZones
 			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "County/Parish\tSnapped oiled shoreline (mi)\tSnapped oiled shoreline (mi) rounded" );
 			AddOutputLine( false, includeNooZones, nooZonesCountTowardLengthTotals, "" );
 			grandTotal = 0.0;
-			foreach( string countyPrefix in snapCounties[icpIndex] )
+			foreach( string countyPrefix in snapCounties[countySetIndex] )
 			{
 				double countyTotal = 0.0;
 				foreach( SnapSegment segment in gisSegments )
@@ -1831,18 +1831,18 @@ namespace SnapZones
 		/// </summary>
 		private string GetMajorityString( Dictionary<string, int> dictionary )
 		{
-			string safeKey = "";
-			int safeVal = 0;
+			string bestKey = "";
+			int bestValue = 0;
 			foreach( string key in dictionary.Keys )
 			{
 				int val = dictionary[key];
-				if( val > safeVal )
+				if( val > bestValue )
 				{
-					safeKey = key;
-					safeVal = val;
+					bestKey = key;
+					bestValue = val;
 				}
 			}
-			return safeKey;
+			return bestKey;
 		}
 
 		/// <summary>
@@ -1851,18 +1851,18 @@ namespace SnapZones
 		/// </summary>
 		private string GetMaxOilingString( Dictionary<string, int> dictionary )
 		{
-			string safeKey = "";
-			int safeVal = 0;
+			string bestKey = "";
+			int bestValue = 0;
 			foreach( string key in dictionary.Keys )
 			{
 				int val = GetOilingValue( key );
-				if( val > safeVal )
+				if( val > bestValue )
 				{
-					safeKey = key;
-					safeVal = val;
+					bestKey = key;
+					bestValue = val;
 				}
 			}
-			return safeKey;
+			return bestKey;
 		}
 
 		// heavier oiling gets a higher value; unknown categories get 0
@@ -2096,9 +2096,9 @@ namespace SnapZones
 					feature.SetGeometry( line );
 					layer.CreateFeature( feature );
 
-					double tempDbg = MyDistBetweenPointsInMeters( segment.Wp1, segment.Wp2 );
-					swDebug.WriteLine( String.Format( "({0}, {1}) to ({2}, {3}) = {4}", segment.Wp1.X, segment.Wp1.Y, segment.Wp2.X, segment.Wp2.Y, tempDbg ) );
-					debugLength += tempDbg;
+					double pieceLength = MyDistBetweenPointsInMeters( segment.Wp1, segment.Wp2 );
+					swDebug.WriteLine( String.Format( "({0}, {1}) to ({2}, {3}) = {4}", segment.Wp1.X, segment.Wp1.Y, segment.Wp2.X, segment.Wp2.Y, pieceLength ) );
+					debugLength += pieceLength;
 				}
 
 				// Disposing the data source writes the shapefile to disk, and no features are
